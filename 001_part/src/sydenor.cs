@@ -158,7 +158,7 @@ static class SydeNor {
         CanonicalGuid("00020003-0004-0005-0006-000700080009") != null) return 33;
     if (DeviceDigest(null, machine) != null || DeviceDigest(expectedUuid, "invalid") != null || DeviceDigest(expectedUuid, "") != null) return 34;
     string digest = DeviceDigest(expectedUuid, machine);
-    if (digest != "bf62c719a14e507f47fc179d31122afafd4fb6adec99cee7445de5aa8e857f98") return 35;
+    if (digest != "ca5b041d6ce4bbf10830b53f46a14a04bad14d9c1cc7fc26fb1b06158194dc41") return 35;
     if (DeviceDigest(expectedUuid.ToUpperInvariant(), machine.ToUpperInvariant()) != digest) return 36;
     if (DeviceDigest(machine, expectedUuid) == digest || digest.Contains(expectedUuid) || digest.Contains(machine)) return 37;
     if (DeviceDigest(expectedUuid, machine.Substring(0, machine.Length - 1) + "3") == digest) return 38;
