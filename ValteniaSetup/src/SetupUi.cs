@@ -66,7 +66,7 @@ internal sealed class SetupRun {
         extracted = installer;
         // The embedded payload must match this size and hash. Size is checked before copying and
         // the hash is checked by LockAndVerify.
-        expected = "4414627954b26c3b1330defef009e0b978f10b131987201c181d2d39d18d7b42"; expectedSize = 123036340L;
+        expected = SetupBuild.PayloadHash; expectedSize = SetupBuild.PayloadSize;
         progress("extracting",0);
         using (var payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("Valtenia.Payload")) {
           if (payload==null || payload.Length!=expectedSize) throw new SetupFailure("integrity");
@@ -108,9 +108,9 @@ internal sealed class SetupRun {
       }
       SetupFiles.NoReparse(AppExe);
       if (!File.Exists(AppExe)) throw new SetupFailure("missing-app");
-      // A fresh install always expects 0.23.0, the same version shown on the welcome screen. An
-      // update expects the version it was given.
-      SetupFiles.VerifyInstalledVersion(AppExe, Options.Update?Options.Version:"0.23.0");
+      // A fresh install always expects SetupBuild.Version, the version shown on the welcome
+      // screen. An update expects the version it was given.
+      SetupFiles.VerifyInstalledVersion(AppExe, Options.Update?Options.Version:SetupBuild.Version);
       if (Options.Update && Options.Restart) { progress("launching",null); SetupFiles.Launch(AppExe); }
       // The success receipt is written last, only after every check has passed. Failure receipts
       // are written by SetupWindow.
@@ -244,7 +244,7 @@ internal sealed class SetupWindow : Form {
       detail.Text=W("Welcome to Valtenia. Get set up in a moment.","Bun venit în Valtenia. Configurarea durează doar puțin."); action.Text=W("Install Valtenia","Instalează Valtenia");
     }
     footer.Text=W("Your conversations, settings and sign-in stay with you.","Conversațiile, setările și autentificarea se păstrează.");
-    step.Text=busy?StageText(currentStage):(failed?W("Error code: ","Cod eroare: ")+currentStage:(completed?W("Installed successfully","Instalare finalizată"):"Valtenia 0.23.0"));
+    step.Text=busy?StageText(currentStage):(failed?W("Error code: ","Cod eroare: ")+currentStage:(completed?W("Installed successfully","Instalare finalizată"):"Valtenia "+SetupBuild.Version));
   }
   string StageText(string code) {
     switch(code){case "extracting":return W("Preparing the installer…","Se pregătește programul de instalare…");case "verifying":return W("Checking the downloaded files…","Se verifică fișierele descărcate…");case "closing":return W("Waiting for Valtenia to close…","Se așteaptă închiderea Valtenia…");case "installing":return W("Installing the update…","Se instalează actualizarea…");case "launching":return W("Opening Valtenia…","Se deschide Valtenia…");default:return W("Getting things ready…","Se pregătește totul…");}
