@@ -85,7 +85,7 @@ static class SydeNor {
     try {
       uint actual = GetSystemFirmwareTable(signature, 0, pointer, required);
       if (actual < 14 || actual > required) return null;
-      var output = new byte[(int)actual];
+      var output = new byte[actual];
       Marshal.Copy(pointer, output, 0, output.Length);
       return output;
     } finally { Marshal.FreeHGlobal(pointer); }
@@ -126,33 +126,33 @@ static class SydeNor {
     const string expectedUuid = "8c4cbdac-7c3e-4e84-b326-1c4f2ee215d2";
     const string machine = "9a7ea51e-9446-4f4a-a38b-96b6464ff862";
     var rawUuid = new Guid(expectedUuid).ToByteArray();
-    var val = FixtureSmbios(rawUuid, 3, 5);
-    if (ParseSmbiosUuid(val) != expectedUuid) return 20; // 2.6 and newer mixed endianness
+    var fixture = FixtureSmbios(rawUuid, 3, 5);
+    if (ParseSmbiosUuid(fixture) != expectedUuid) return 20; // 2.6 and newer mixed endianness
     var swapped = (byte[])rawUuid.Clone(); Array.Reverse(swapped, 0, 4); Array.Reverse(swapped, 4, 2); Array.Reverse(swapped, 6, 2);
     if (ParseSmbiosUuid(FixtureSmbios(swapped, 2, 5)) != expectedUuid || ParseSmbiosUuid(FixtureSmbios(rawUuid, 2, 6)) != expectedUuid) return 21;
     if (ParseSmbiosUuid(null) != null || ParseSmbiosUuid(new byte[8]) != null) return 22;
-    var mutated = (byte[])val.Clone(); mutated[4] = 0xff;
+    var mutated = (byte[])fixture.Clone(); mutated[4] = 0xff;
     if (ParseSmbiosUuid(mutated) != null) return 23;
-    mutated = (byte[])val.Clone(); mutated[7] = 0x80;
+    mutated = (byte[])fixture.Clone(); mutated[7] = 0x80;
     if (ParseSmbiosUuid(mutated) != null) return 24; // oversized tables
-    mutated = (byte[])val.Clone(); mutated[9] = 0x00;
+    mutated = (byte[])fixture.Clone(); mutated[9] = 0x00;
     if (ParseSmbiosUuid(mutated) != null) return 25; // malformed header length
-    mutated = (byte[])val.Clone(); mutated[9] = 0x18;
+    mutated = (byte[])fixture.Clone(); mutated[9] = 0x18;
     if (ParseSmbiosUuid(mutated) != null) return 26; // invalid SMBIOS 2.x UUID field
-    mutated = (byte[])val.Clone(); mutated[9] = 0xff;
+    mutated = (byte[])fixture.Clone(); mutated[9] = 0xff;
     if (ParseSmbiosUuid(mutated) != null) return 27; // malformed field length
-    mutated = (byte[])val.Clone();
+    mutated = (byte[])fixture.Clone();
     for (int i = 33; i < mutated.Length; i++) mutated[i] = 1;
     if (ParseSmbiosUuid(mutated) != null) return 28;
     if (ParseSmbiosUuid(FixtureSmbios(new byte[16], 3, 0)) != null) return 29;
     var allOnes = new byte[16];
     for (int i = 0; i < allOnes.Length; i++) allOnes[i] = 0xff;
     if (ParseSmbiosUuid(FixtureSmbios(allOnes, 3, 0)) != null) return 30; // invalid universal unset UUID
-    mutated = (byte[])val.Clone(); mutated[8] = 0;
+    mutated = (byte[])fixture.Clone(); mutated[8] = 0;
     if (ParseSmbiosUuid(mutated) != null) return 31;
     // Header plus the first structure (35 bytes), then a second type 1 and the end marker (33
     // bytes). That makes 68 bytes, with a table length of 60.
-    var multiStructure = new byte[68]; Buffer.BlockCopy(val, 0, multiStructure, 0, 35); Buffer.BlockCopy(val, 8, multiStructure, 35, 33); multiStructure[4] = 60;
+    var multiStructure = new byte[68]; Buffer.BlockCopy(fixture, 0, multiStructure, 0, 35); Buffer.BlockCopy(fixture, 8, multiStructure, 35, 33); multiStructure[4] = 60;
     if (ParseSmbiosUuid(multiStructure) != null) return 32; // duplicate UUID fields
     if (CanonicalGuid("03000200-0400-0500-0006-000700080009") != null ||
         CanonicalGuid("00020003-0004-0005-0006-000700080009") != null) return 33;
